@@ -341,7 +341,7 @@ public static class HardwareDetector
         if (string.IsNullOrWhiteSpace(value))
             return null;
 
-        return string.Join(" ", value.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Trim();
+        return string.Join(" ", value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Trim();
     }
 
     private sealed class GpuCandidate
