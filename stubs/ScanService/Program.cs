@@ -19,7 +19,7 @@ public static class Program
         Thread.Sleep(Timeout.Infinite);
     }
 
-    /// <summary>Listens on the prefix and answers each request on a thread of its own until the listener stops.</summary>
+    /// <summary>Listens on the prefix and answers the requests one by one on a background thread until the listener stops.</summary>
     public static HttpListener Start(string prefix, string versionFile)
     {
         var listener = new HttpListener();
