@@ -208,15 +208,15 @@ public static class HardwareDetector
     {
         try
         {
-            using var led = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Video");
-            if (led is null)
+            using var videoKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Video");
+            if (videoKey is null)
                 return null;
 
-            foreach (var classKeyName in led.GetSubKeyNames())
+            foreach (var classKeyName in videoKey.GetSubKeyNames())
             {
                 foreach (var index in new[] { "0000", "0001", "0002" })
                 {
-                    using var gpuKey = led.OpenSubKey($@"{classKeyName}\{index}");
+                    using var gpuKey = videoKey.OpenSubKey($@"{classKeyName}\{index}");
                     if (gpuKey is null)
                         continue;
 
