@@ -230,7 +230,7 @@ public static class HardwareDetector
                     // Each value type is read as a size in bytes and rounded to one decimal GB.
                     // For example, 8589934592 bytes gives 8.0.
                     if (gpuKey.GetValue("HardwareInformation.qwMemorySize") is long l64 && l64 > 0)
-                        return Math.Round(Convert.ToUInt64(l64) / 1024d / 1024d / 1024d, 1);
+                        return Math.Round(l64 / 1024d / 1024d / 1024d, 1);
 
                     if (gpuKey.GetValue("HardwareInformation.qwMemorySize") is byte[] bytes && bytes.Length >= 8)
                     {
@@ -240,7 +240,7 @@ public static class HardwareDetector
                     }
 
                     if (gpuKey.GetValue("HardwareInformation.MemorySize") is int i32 && i32 > 0)
-                        return Math.Round(Convert.ToUInt64(i32) / 1024d / 1024d / 1024d, 1);
+                        return Math.Round(i32 / 1024d / 1024d / 1024d, 1);
                 }
             }
         }
