@@ -106,8 +106,7 @@ public static class HardwareDetector
 
                 // The registry figure is tried first and the WMI AdapterRAM value is used only
                 // when the registry gives nothing.
-                var registryVram = TryReadVramFromRegistry(name);
-                var vram = registryVram ?? TryReadWmiVramGb(obj["AdapterRAM"]);
+                var vram = TryReadVramFromRegistry(name) ?? TryReadWmiVramGb(obj["AdapterRAM"]);
                 candidates.Add(new GpuCandidate
                 {
                     Name = name,
